@@ -149,8 +149,10 @@ namespace BGStudioApp
         // Crear un acceso directo con WScript.Shell
         static void CrearAcceso(string lnk, string destino)
         {
-            // If WScript.Shell is not registered, no shortcut is made and no error is raised.
-            Type t = Type.GetTypeFromProgID("WScript.Shell");
+            // If WScript.Shell is not registered, or there is no COM at all (GetTypeFromProgID
+            // throws NotImplementedException), no shortcut is made and no error is raised.
+            Type t = null;
+            try { t = Type.GetTypeFromProgID("WScript.Shell"); } catch (NotImplementedException) { }
             if (t == null) return;
             dynamic shell = Activator.CreateInstance(t);
             dynamic acceso = shell.CreateShortcut(lnk);
