@@ -175,6 +175,10 @@ namespace BGStudioApp
             // false means a missing key raises no exception.
             try { Registry.CurrentUser.DeleteSubKeyTree(ClaveDesinstalar, false); } catch { }
 
+            // Shown before cmd.exe is started, so the exe is no longer in use when the delayed
+            // deletion runs, and whether or not it succeeds.
+            MessageBox.Show("SELDELOR Studio se ha quitado de este PC.\n\nSi su ventana sigue abierta, ciérrala.", Nombre, MessageBoxButtons.OK, MessageBoxIcon.Information);
+
             // El exe en uso no se puede borrar: cmd.exe espera unos segundos con ping
             // y borra después, oculto y aparte de este proceso.
             string orden = "/c ping 127.0.0.1 -n 4 > nul & rmdir /s /q \"" + Carpeta + "\" & rmdir /s /q \"" + Datos + "\"";
@@ -187,9 +191,6 @@ namespace BGStudioApp
                 Process.Start(psi);
             }
             catch { }
-
-            // Shown before the delayed deletion has run, and whether or not it succeeds.
-            MessageBox.Show("SELDELOR Studio se ha quitado de este PC.\n\nSi su ventana sigue abierta, ciérrala.", Nombre, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
     }
 }

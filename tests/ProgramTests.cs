@@ -143,6 +143,9 @@ public class ProgramTests : IDisposable
 
         p = Iniciar(Instalado, "--desinstalar");
         Pulsar("Return");
+        // Mientras el aviso final sigue abierto más que la espera de cmd.exe, el exe sigue en uso.
+        System.Threading.Thread.Sleep(4000);
+        Assert.True(File.Exists(Instalado));
         Pulsar("Return");
         Terminar(p);
         Assert.False(File.Exists(acceso) || File.Exists(Registro) || Directory.Exists(Carpeta) || Directory.Exists(Datos));
